@@ -1,0 +1,61 @@
+using System;
+using DesktopApplication.Common;
+using DesktopApplication.Common.Models;
+using System.Xml;
+using System.Xml.Serialization;
+using System.IO;
+using System.Net;
+
+namespace DesktopApplication.FirmwareUpgrade.Model
+{
+    /// <summary>
+    /// Helper class that get data out from cloud 
+    /// </summary>
+    public static class FirmwareVersionCloudCheck
+    {
+        public const string CloudPublicStoragePath = "https://firmwarestorage.example/public/";
+
+        /// <summary>
+        /// Get latest firmware metadata from cloud 
+        /// </summary>
+        /// <param name="instrument"></param>
+        /// <returns></returns>
+        public static MiniLobsterFirmwareInfo GetLatestCloudFirmwareInfo(Instrument instrument)
+        {
+            // Stays null when there is no internet connection, so callers get null both when
+            // offline and when the fetch fails.
+            var firmwareMetaData = default(MiniLobsterFirmwareInfo);
+            try
+            {
+                if (Utility.CheckForInternetConnection())
+                {
+                    // The path is built from instrument name and model, e.g. Name "A", Model "B"
+                    // gives ".../public/A/B/FirmwareInfo.xml".
+                    var cloudFile = CloudPublicStoragePath + instrument.Name + "/" + instrument.Model + "/FirmwareInfo.xml";
+                    var serializer = new XmlSerializer(typeof(MiniLobsterFirmwareInfo));
+                    //reading from url
+                    using (WebClient wc = new WebClient())
+                    {
+                        Stream stream = wc.OpenRead(cloudFile);
+                        // DTD processing is prohibited and no resolver is set, so the downloaded
+                        // XML cannot pull in external entities or documents.
+                        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                        using (var reader = XmlReader.Create(stream, settings))
+                        {
+                            firmwareMetaData = (MiniLobsterFirmwareInfo) serializer.Deserialize(reader);
+                        }
+                    }
+                }
+
+                return firmwareMetaData;
+            }
+            catch (Exception e)
+            {
+                // Any failure (network, HTTP or bad XML) is logged under the instrument name and
+                // reported as null, not thrown.
+                Utility.LogError(e.Message, instrument.Name);
+                return null;
+            }
+        }
+    }
+}
