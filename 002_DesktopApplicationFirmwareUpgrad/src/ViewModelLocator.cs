@@ -13,7 +13,7 @@ namespace DesktopApplication.FirmwareUpgrade
         public ViewModelLocator()
         {
             FirmwareUpgradeViewModel =
-                IoC.Container.Instance.Kernel.Get<FirmwareUpgradeViewModel>();
+                Dialog.IoC.Container.Instance.Kernel.Get<FirmwareUpgradeViewModel>();
         }
 
         public FirmwareUpgradeViewModel FirmwareUpgradeViewModel { get; set; }

@@ -16,7 +16,6 @@ using DesktopApplication.FirmwareUpgrade.Model;
 using System.ComponentModel;
 using System.Reflection;
 using System.IO;
-using DesktopApplication.FirmwareUpgrade.DataAccess.Interface;
 using Ninject.Syntax;
 using DesktopApplication.FirmwareUpgrade.Interfaces;
 using DesktopApplication.FirmwareUpgrade.Dialog.DialogFacade;
