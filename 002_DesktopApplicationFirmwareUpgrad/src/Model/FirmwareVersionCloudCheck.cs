@@ -13,7 +13,14 @@ namespace DesktopApplication.FirmwareUpgrade.Model
     /// </summary>
     public static class FirmwareVersionCloudCheck
     {
-        public const string CloudPublicStoragePath = "https://firmwarestorage.example/public/";
+        /// <summary>
+        /// The firmware store's address, the appSettings value CloudPublicStoragePath; both the
+        /// version check and the download build their addresses from it.
+        /// </summary>
+        public static string CloudPublicStoragePath
+        {
+            get { return Utility.GetAppSettingSection("CloudPublicStoragePath"); }
+        }
 
         /// <summary>
         /// Get latest firmware metadata from cloud 

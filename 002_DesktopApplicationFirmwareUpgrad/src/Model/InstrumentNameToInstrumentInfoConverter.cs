@@ -12,12 +12,11 @@ namespace DesktopApplication.FirmwareUpgrade.Model
         };
 
         /// <summary>
-        /// The lookup key is the given value with "Info" appended.
+        /// A new interpreter of the type keyed by the instrument name.
         /// </summary>
         public static object ConvertStringValueToPredefinedDataType(string value)
         {
-            var type_name = String.Format("{0}Info", value);
-            return Convert.ChangeType(value, r_instrumentInfoDictionary[type_name]);
+            return Activator.CreateInstance(r_instrumentInfoDictionary[value]);
         }
 
         /// <summary>

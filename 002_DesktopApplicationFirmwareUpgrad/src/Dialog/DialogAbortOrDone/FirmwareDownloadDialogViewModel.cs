@@ -239,7 +239,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                     // AB/X1/ folder of the store and saved in the temp folder.
                     string fileName = string.Format("{0}_{1}.zip", m_selectedInstrument.Instrument.Name, m_selectedInstrument.Instrument.Model);
 
-                    string uri = "https://firmware-storage.example/public/" +
+                    string uri = FirmwareVersionCloudCheck.CloudPublicStoragePath +
                         string.Format("{0}/{1}/{2}", m_selectedInstrument.Instrument.Name, m_selectedInstrument.Instrument.Model, fileName);
 
                     string downloadFilePath = Path.Combine(Path.GetTempPath(), fileName);
