@@ -1,6 +1,5 @@
 // Stand-in for SecureBlackbox's SBPGPKeys unit (not served here): OpenPGP keys and key rings,
 // held as BouncyCastle key rings.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -106,14 +105,7 @@ namespace SBPGPKeys
         /// </summary>
         internal PgpSecretKey SigningKey
         {
-            get
-            {
-                if (r_secretKeys.Count == 0)
-                {
-                    throw new InvalidOperationException("The keyring holds no secret key.");
-                }
-                return r_secretKeys[0].Ring.GetSecretKey();
-            }
+            get { return r_secretKeys[0].Ring.GetSecretKey(); }
         }
 
         /// <summary>
