@@ -57,7 +57,15 @@ namespace DesktopApplication.Tests
 
             Assert.Null(PgpEncryptor.UnpackFirmware(package, Path.Combine(r_root, "out")));
             Assert.Empty(Directory.GetFiles(Path.Combine(r_root, "out", "Changed")));
+            // The failed unpack has let go of the package, so it can be replaced.
+            File.WriteAllBytes(package, bytes);
             Assert.ThrowsAny<Exception>(() => new PgpPackage().ValidateFileFormat(package));
+        }
+
+        [Fact]
+        public void TheLibraryCarriesOnlyThePublicKey()
+        {
+            Assert.Equal(new[] { "DesktopApplication.PgpEncrypt.public.pgp" }, typeof(PgpPackage).Assembly.GetManifestResourceNames());
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 using SBPGPKeys;
@@ -6,15 +8,20 @@ using SBUtils;
 namespace DesktopApplication.PgpEncrypt
 {
     /// <summary>
-    /// Loads the embedded key pair once per process; every PgpPackage shares the static Keyring.
+    /// Loads the key pair once per process; every PgpPackage shares the static Keyring. The public
+    /// key is embedded; the secret key is read from the file that appSettings SecretKeyPath names.
     /// </summary>
     public abstract class PgpInitBase
     {
         protected const string PUBLIC_KEY_NAME =
             @"DesktopApplication.PgpEncrypt.public.pgp";
 
+        /// <summary>
+        /// The appSettings key of the secret key file, rooted or under the application's folder.
+        /// The secret key is not carried inside this assembly.
+        /// </summary>
         protected const string SECRET_KEY_NAME =
-            @"DesktopApplication.PgpEncrypt.secret.pgp";
+            @"SecretKeyPath";
 
         protected static TElPGPKeyring Keyring;
 
@@ -30,11 +37,14 @@ namespace DesktopApplication.PgpEncrypt
             Keyring = new TElPGPKeyring();
 
             var asm = Assembly.GetExecutingAssembly();
+            var secretKeyPath = ConfigurationManager.AppSettings[SECRET_KEY_NAME];
+            if (!string.IsNullOrEmpty(secretKeyPath))
+                secretKeyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, secretKeyPath);
             using (Stream pubStm = asm.GetManifestResourceStream(PUBLIC_KEY_NAME),
-                                  secStm = asm.GetManifestResourceStream(SECRET_KEY_NAME))
+                                  secStm = File.Exists(secretKeyPath) ? File.OpenRead(secretKeyPath) : null)
             {
-                // Both resources must be present under these exact manifest names; otherwise Load
-                // gets a null stream.
+                // The public key resource must be present under this exact manifest name. Without a
+                // secret key file the keyring only verifies packages.
                 Keyring.Load(pubStm, secStm, true);
             }
         }

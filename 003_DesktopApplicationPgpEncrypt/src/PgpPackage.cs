@@ -33,8 +33,9 @@ namespace DesktopApplication.PgpEncrypt
             r_invalidFileChars = Path.GetInvalidFileNameChars();
             r_secKeyring = new TElPGPKeyring();
             // Only the first secret key is copied; it is used for signing, encrypting and
-            // decrypting.
-            r_secKeyring.AddSecretKey(Keyring.get_SecretKeys(0));
+            // decrypting. Without one, packages can still be unpacked and validated.
+            if (Keyring.SecretCount > 0)
+                r_secKeyring.AddSecretKey(Keyring.get_SecretKeys(0));
         }
         #endregion
 
@@ -142,18 +143,25 @@ namespace DesktopApplication.PgpEncrypt
             var sourceStreams = new ArrayList();
 
             var rootDirectory = new DirectoryInfo(sourceDirectory);
-            // Only top-level files are packed; subfolders are skipped.
-            foreach (var fileInfo in rootDirectory.GetFiles())
+            try
             {
-                fileList.Add(fileInfo.FullName);
-                // All source files stay open until signing finishes; if signing throws, they
-                // remain open.
-                sourceStreams.Add(new FileStream(fileInfo.FullName, FileMode.Open));
-            }
-            using (var targetStream = new FileStream(packageName, FileMode.Create))
-            {
-                m_pgpWriter.SignFiles(fileList, sourceStreams, packageName, targetStream);
+                // Only top-level files are packed; subfolders are skipped.
+                foreach (var fileInfo in rootDirectory.GetFiles())
+                {
+                    fileList.Add(fileInfo.FullName);
+                    // All source files stay open until signing finishes or fails.
+                    sourceStreams.Add(new FileStream(fileInfo.FullName, FileMode.Open));
+                }
+                using (var targetStream = new FileStream(packageName, FileMode.Create))
+                {
+                    m_pgpWriter.SignFiles(fileList, sourceStreams, packageName, targetStream);
 
+                    targetStream.Close();
+                    targetStream.Dispose();
+                }
+            }
+            finally
+            {
                 foreach (FileStream curr in sourceStreams)
                 {
                     curr.Close();
@@ -162,9 +170,6 @@ namespace DesktopApplication.PgpEncrypt
 
                 sourceStreams.Clear();
                 fileList.Clear();
-
-                targetStream.Close();
-                targetStream.Dispose();
 
                 m_pgpWriter.Dispose();
             }
@@ -210,17 +215,28 @@ namespace DesktopApplication.PgpEncrypt
             m_pgpReader.VerifyingKeys = Keyring;
 
             var sourceStream = new FileStream(packageName, FileMode.Open, FileAccess.Read);
-            m_pgpReader.DecryptAndVerify(sourceStream, 0);
+            try
+            {
+                m_pgpReader.DecryptAndVerify(sourceStream, 0);
+            }
+            catch
+            {
+                // A package that cannot be read keeps none of the files written before the failure.
+                DeleteCreatedFiles();
+                throw;
+            }
+            finally
+            {
+                sourceStream.Close();
+                sourceStream.Dispose();
+                sourceStream = null;
 
-            sourceStream.Close();
-            sourceStream.Dispose();
-            sourceStream = null;
+                m_pgpReader.OnCreateOutputStream -= PGPReader_OnCreateOutputStream;
+                m_pgpReader.OnSignatures -= PGPReader_OnSignatures;
 
-            m_pgpReader.OnCreateOutputStream -= PGPReader_OnCreateOutputStream;
-            m_pgpReader.OnSignatures -= PGPReader_OnSignatures;
-
-            m_pgpReader.Dispose();
-            m_pgpReader = null;
+                m_pgpReader.Dispose();
+                m_pgpReader = null;
+            }
 
             // Checked only after the whole package is written, so files exist on disk briefly even
             // when the signature is bad; they are deleted here.

@@ -52,7 +52,8 @@ namespace SBPGPKeys
         private readonly List<TElPGPSecretKey> r_secretKeys = new List<TElPGPSecretKey>();
 
         /// <summary>
-        /// Reads binary (or armoured) public and secret key rings; clear drops the keys held before.
+        /// Reads binary (or armoured) public and secret key rings, either stream may be null; clear
+        /// drops the keys held before.
         /// </summary>
         public void Load(Stream publicKeys, Stream secretKeys, bool clear)
         {
@@ -62,6 +63,10 @@ namespace SBPGPKeys
                 r_secretKeys.Clear();
             }
             r_publicRings.AddRange(new PgpPublicKeyRingBundle(PgpUtilities.GetDecoderStream(publicKeys)).GetKeyRings());
+            if (secretKeys == null)
+            {
+                return;
+            }
             foreach (PgpSecretKeyRing ring in new PgpSecretKeyRingBundle(PgpUtilities.GetDecoderStream(secretKeys)).GetKeyRings())
             {
                 r_secretKeys.Add(new TElPGPSecretKey(ring));
@@ -71,6 +76,11 @@ namespace SBPGPKeys
         public void AddSecretKey(TElPGPSecretKey secretKey)
         {
             r_secretKeys.Add(secretKey);
+        }
+
+        public int SecretCount
+        {
+            get { return r_secretKeys.Count; }
         }
 
         public TElPGPSecretKey get_SecretKeys(int index)
