@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using DesktopApplication.FirmwareUpgrade;
@@ -36,6 +37,16 @@ namespace DesktopApplication.Tests
         /// </summary>
         public Func<byte[], byte[]> AnswerDataFrame = frame => FirmwareUpgradeCommands.DataDownloadAck;
 
+        /// <summary>
+        /// Write throws, as a port that has gone away does.
+        /// </summary>
+        public bool WriteFails;
+
+        /// <summary>
+        /// No command is answered.
+        /// </summary>
+        public bool Silent;
+
         public List<byte[]> Writes
         {
             get { lock (r_writes) { return r_writes.ToList(); } }
@@ -53,7 +64,11 @@ namespace DesktopApplication.Tests
             {
                 r_writes.Add(command);
             }
-            var answer = Answer(command);
+            if (WriteFails)
+            {
+                throw new IOException("The port is closed.");
+            }
+            var answer = Silent ? null : Answer(command);
             if (answer != null)
             {
                 Interlocked.Increment(ref m_pending);

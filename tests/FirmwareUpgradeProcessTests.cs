@@ -35,18 +35,26 @@ namespace DesktopApplication.Tests
         }
 
         /// <summary>
-        /// Runs the upgrade on a .bin in a folder of its own (the process deletes that folder) and
-        /// waits until the instrument has answered everything and the run has ended.
+        /// Starts the upgrade and waits until the instrument has answered everything and the run
+        /// has ended.
         /// </summary>
         private void Run()
+        {
+            Start();
+            Assert.True(SpinWait.SpinUntil(() => r_instrument.Writes.Count > 0 && r_instrument.Idle && !r_process.FwUpgradeRun, 10000));
+            Assert.False(Directory.Exists(r_folder));
+        }
+
+        /// <summary>
+        /// Starts the upgrade on a .bin in a folder of its own (the process deletes that folder).
+        /// </summary>
+        private void Start()
         {
             Directory.CreateDirectory(r_folder);
             var binPath = Path.Combine(r_folder, "main.bin");
             File.WriteAllBytes(binPath, r_image);
 
             Assert.True(r_process.StartFwUpgrade(binPath));
-            Assert.True(SpinWait.SpinUntil(() => r_instrument.Writes.Count > 0 && r_instrument.Idle && !r_process.FwUpgradeRun, 10000));
-            Assert.False(Directory.Exists(r_folder));
         }
 
         private FirmwareUpgradeStates LastState
@@ -123,6 +131,20 @@ namespace DesktopApplication.Tests
             Assert.False(r_process.FwUpgradeDone);
             Assert.Single(DataFrames);
             Assert.Equal(new[] { FirmwareUpgradeCommands.Abort, FirmwareUpgradeCommands.QuitUpgradeMode }, r_instrument.Writes.Skip(4));
+        }
+
+        [Fact]
+        public void ARunAfterOneWhoseFirstWriteFailedStillTimesOut()
+        {
+            r_instrument.WriteFails = true;
+            Run();
+            r_instrument.WriteFails = false;
+            r_instrument.Silent = true;
+
+            Start();
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (r_states) { return r_states.Contains(FirmwareUpgradeStates.MlFwStateTimeout); } }, 70000));
+            Assert.False(r_process.FwUpgradeRun);
         }
 
         [Fact]

@@ -99,6 +99,9 @@ namespace DesktopApplication.FirmwareUpgrade
             {
                 FwUpgradeRun = true;
                 FwUpgradeDone = false;
+                // An end signalled by an earlier run that nobody waited for must not cut this
+                // run's wait short.
+                r_timeout.Reset();
 
                 // start the process with StartUpgrade
                 m_state = FirmwareUpgradeStates.MlFwStateStartUpgrade;

@@ -45,8 +45,9 @@ namespace DesktopApplication.FirmwareUpgrade.Model
                     {
                         Stream stream = wc.OpenRead(cloudFile);
                         // DTD processing is prohibited and no resolver is set, so the downloaded
-                        // XML cannot pull in external entities or documents.
-                        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                        // XML cannot pull in external entities or documents. Disposing the reader
+                        // closes the response stream.
+                        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, CloseInput = true };
                         using (var reader = XmlReader.Create(stream, settings))
                         {
                             firmwareMetaData = (MiniLobsterFirmwareInfo) serializer.Deserialize(reader);

@@ -74,8 +74,8 @@ namespace DesktopApplication.FirmwareUpgrade.Model
         public bool Connect(PortProperty targetPort)
         {
             // Needs a non-null PnpDeviceId as well. A null one throws inside the try and returns
-            // false.
-            if (targetPort.DeviceId != null)
+            // false. A null port, left by a connect by pid that found none, returns false too.
+            if (targetPort != null && targetPort.DeviceId != null)
             {
                 try
                 {
@@ -218,11 +218,16 @@ namespace DesktopApplication.FirmwareUpgrade.Model
 
             List<PortProperty> listPort = new List<PortProperty>();
             listPort = ListPortPid(pid);
+            // A scan that failed tells nothing, so the port is not taken as removed.
+            if (listPort == null)
+            {
+                return true;
+            }
             foreach (PortProperty port in listPort)
             {
-                // A port counts as present when its DeviceId contains the target's DeviceId among
-                // ports that carry this PID.
-                if (port.DeviceId.Contains(connectedPort.DeviceId))
+                // A port counts as present when its DeviceId is the target's DeviceId among ports
+                // that carry this PID.
+                if (port.DeviceId == connectedPort.DeviceId)
                 {
                     return true;
                 }
@@ -265,18 +270,21 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(connectionScope, serialQuery);
             try
             {
-                foreach (ManagementObject item in searcher.Get())
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    PortProperty portProperty = new PortProperty();
-                    portProperty.Index = 0;
-                    portProperty.Desc = item["Description"].ToString();
-                    portProperty.DeviceId = item["DeviceID"].ToString();
-                    portProperty.PnpDeviceId = item["PNPDeviceID"].ToString();
-                    // The PID is matched as a substring anywhere in PNPDeviceID, and the first
-                    // port in WMI enumeration order wins. Index is always 0 here.
-                    if (portProperty.PnpDeviceId.Contains(pid))
+                    foreach (ManagementObject item in results)
                     {
-                        return portProperty;
+                        PortProperty portProperty = new PortProperty();
+                        portProperty.Index = 0;
+                        portProperty.Desc = item["Description"].ToString();
+                        portProperty.DeviceId = item["DeviceID"].ToString();
+                        portProperty.PnpDeviceId = item["PNPDeviceID"].ToString();
+                        // The PID is matched as a substring anywhere in PNPDeviceID, and the first
+                        // port in WMI enumeration order wins. Index is always 0 here.
+                        if (portProperty.PnpDeviceId.Contains(pid))
+                        {
+                            return portProperty;
+                        }
                     }
                 }
             }
@@ -284,6 +292,10 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             {
                 Trace.WriteLine("Fail to detect port");
                 return null;
+            }
+            finally
+            {
+                searcher.Dispose();
             }
             return null;
         }
@@ -300,17 +312,20 @@ namespace DesktopApplication.FirmwareUpgrade.Model
                 // Index numbers only the matched ports, 0 to n-1. No match gives an empty list.
                 // Any WMI or property failure, including a null property, gives null instead of a
                 // partial list.
-                foreach (ManagementObject item in searcher.Get())
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    PortProperty portProperty = new PortProperty();
-                    portProperty.Index = i;
-                    portProperty.Desc = item["Description"].ToString();
-                    portProperty.DeviceId = item["DeviceID"].ToString();
-                    portProperty.PnpDeviceId = item["PNPDeviceID"].ToString();
-                    if (portProperty.PnpDeviceId.Contains(pid))
+                    foreach (ManagementObject item in results)
                     {
-                        listPort.Add(portProperty);
-                        i++;
+                        PortProperty portProperty = new PortProperty();
+                        portProperty.Index = i;
+                        portProperty.Desc = item["Description"].ToString();
+                        portProperty.DeviceId = item["DeviceID"].ToString();
+                        portProperty.PnpDeviceId = item["PNPDeviceID"].ToString();
+                        if (portProperty.PnpDeviceId.Contains(pid))
+                        {
+                            listPort.Add(portProperty);
+                            i++;
+                        }
                     }
                 }
                 return listPort;
@@ -319,6 +334,10 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             {
                 Trace.WriteLine("Fail to detect port");
                 return null;
+            }
+            finally
+            {
+                searcher.Dispose();
             }
         }
 
@@ -331,19 +350,22 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             int i = 0;
             try
             {
-                foreach (ManagementObject item in searcher.Get())
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    PortProperty port = new PortProperty();
-                    port.InstrumentName = portProperty.InstrumentName;
-                    port.Index = i;
-                    port.Desc = item["Description"].ToString();
-                    port.DeviceId = item["DeviceID"].ToString();
-                    port.PnpDeviceId = item["PNPDeviceID"].ToString();
-                    // A null pid makes Contains throw, which the catch turns into a null result.
-                    if (port.PnpDeviceId.Contains(pid))
+                    foreach (ManagementObject item in results)
                     {
-                        listPort.Add(port);
-                        i++;
+                        PortProperty port = new PortProperty();
+                        port.InstrumentName = portProperty.InstrumentName;
+                        port.Index = i;
+                        port.Desc = item["Description"].ToString();
+                        port.DeviceId = item["DeviceID"].ToString();
+                        port.PnpDeviceId = item["PNPDeviceID"].ToString();
+                        // A null pid makes Contains throw, which the catch turns into a null result.
+                        if (port.PnpDeviceId.Contains(pid))
+                        {
+                            listPort.Add(port);
+                            i++;
+                        }
                     }
                 }
                 return listPort;
@@ -352,6 +374,10 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             {
                 Trace.WriteLine("Fail to detect port");
                 return null;
+            }
+            finally
+            {
+                searcher.Dispose();
             }
         }
 

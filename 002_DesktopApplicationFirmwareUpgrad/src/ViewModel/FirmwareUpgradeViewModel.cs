@@ -552,11 +552,17 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
             if (InstrumentConnected)
             {
                 DisconnectButtonClicked();
+                // A failed disconnect keeps the open connection, so it is not replaced.
+                if (InstrumentConnected)
+                {
+                    return;
+                }
             }
 
             if(DefaultFirmwareFileNameList.Count > 0)
             {
-                DefaultFirmwareFileNameList.Clear();
+                // A new list, so the binding is notified.
+                DefaultFirmwareFileNameList = new List<string>();
             }
             // A new communication object is made on every refresh, so the old connection's event
             // subscriptions are not carried over.
@@ -581,6 +587,8 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                         GetSelectedInstrument().GetConnectModeInByteArray.Length);
                     if (!convertToBool)
                     {
+                        MessageBarMessage = "Serial write failed";
+                        ShowMessageBar = true;
                         Utility.LogError("Serial write failed", GetSelectedInstrument().Name);
                     }
                 }
@@ -593,6 +601,8 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
             }
             catch (Exception ex)
             {
+                MessageBarMessage = ex.Message;
+                ShowMessageBar = true;
                 // If no instrument matches the selected port, GetSelectedInstrument returns null
                 // and this log line throws inside the catch.
                 Utility.LogError(ex.Message, GetSelectedInstrument().Name);
@@ -744,8 +754,10 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
         // Check default firmware file
         private void CheckDefaultFirmwareFile()
         {
-            // Hidden first, so an outdated message is not shown if the check fails partway.
+            // Hidden first, so an outdated message is not shown if the check fails partway; an
+            // earlier instrument's file is not kept either.
             ShowFirmwareVersionMatchedMessage = false;
+            SelectedFirmwareFile = null;
            
             try
             {
@@ -756,7 +768,7 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
 
                 string defaultEncryptedFirmwareFullPath = Path.Combine(userPath, appDataPath, defaultEncryptedFirmwarePath);
 
-                long maxVersionNum = 0;
+                Version maxVersionNum = new Version();
 
                 if (!String.IsNullOrEmpty(defaultEncryptedFirmwareFullPath) &&
                     Directory.Exists(defaultEncryptedFirmwareFullPath))
@@ -786,20 +798,18 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                             // Extract the firmware version from the file name and compare it with the
                             // highest version 
                             string[] firmwareFileNameSplited = Path.GetFileNameWithoutExtension(file).Split('_');
-                            // This check allows two parts, but the version is read from index 2,
-                            // so a Name_Model file throws here.
-                            if (firmwareFileNameSplited.Length > 1)
+                            // A Name_Model file has no version part and is listed but not selected.
+                            if (firmwareFileNameSplited.Length > 2)
                             {
                                 string firmwareVersion = firmwareFileNameSplited[2];
-                                long convertToNum = 0;
-                                // Versions are compared after the dots are removed, e.g. "1.2.10"
-                                // becomes 1210 and "1.3.1" becomes 131, so 1.2.10 ranks higher. A
-                                // part that is not numeric makes the file be skipped.
-                                if (long.TryParse(firmwareVersion.Replace(".", ""), out convertToNum))
+                                Version convertToNum;
+                                // Versions are compared part by part, so "1.3.1" ranks higher than
+                                // "1.2.10". A part that is not numeric makes the file be skipped.
+                                if (Version.TryParse(firmwareVersion, out convertToNum))
                                 {
-                                    // When two files give the same number, the one listed first
-                                    // stays selected. maxVersionNum starts at 0, so a version that
-                                    // parses to 0 is never selected.
+                                    // When two versions are equal, the one listed first stays
+                                    // selected. maxVersionNum starts at 0.0, so a version of 0.0 is
+                                    // never selected.
                                     if (convertToNum > maxVersionNum)
                                     {
                                         maxVersionNum = convertToNum;
@@ -813,20 +823,20 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
 
                     // Check Firmware Version
                     var firmwareDownloadInfo = FirmwareVersionCloudCheck.GetLatestCloudFirmwareInfo(GetSelectedInstrument());                    
-                    long connectDeviceVersionNum = 0;
-                    long cloudVersionNum = 0;
+                    Version connectDeviceVersionNum;
+                    Version cloudVersionNum;
 
                     // Extract the cloud firmware version and compare it with the
                     // firmware installed on the instrument.
-                    if (long.TryParse(FirmwareInstrumentInfo.FirmwareVersion.Replace(".", ""), out connectDeviceVersionNum))
+                    if (Version.TryParse(FirmwareInstrumentInfo.FirmwareVersion, out connectDeviceVersionNum))
                     {
                         if (firmwareDownloadInfo != null)
                         {
                             // If the cloud version does not parse, the flags stay as they were;
                             // the message was already hidden at the start of the check.
-                            if (long.TryParse(firmwareDownloadInfo.FirmwareVer.Replace(".", ""), out cloudVersionNum))
+                            if (Version.TryParse(firmwareDownloadInfo.FirmwareVer, out cloudVersionNum))
                             {
-                                // An equal or higher device number counts as up to date.
+                                // An equal or higher device version counts as up to date.
                                 if (connectDeviceVersionNum >= cloudVersionNum)
                                 {
                                     ShowFirmwareVersionMatchedMessage = true;

@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.ComponentModel.Composition;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Windows;
 
@@ -261,9 +262,10 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                     Utility.LogInfo(string.Format("Start to download from {0}", uri), m_selectedInstrument.Instrument.Name);
 
-                    IsShowBusyLoading = true;
-
                     ShowButton(DialogResult.Cancel);
+
+                    // Set after the Cancel layout, which hides the busy indicator.
+                    IsShowBusyLoading = true;
                 }
             }
             catch (Exception ex)
@@ -281,7 +283,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
         #region --Methods--
         /// <summary>
-        /// Returns true only when the cloud version, read as one integer, is greater than the
+        /// Returns true only when the cloud version, compared part by part, is greater than the
         /// highest local one. m_cloudFirmwareVersion is set only in that case.
         /// </summary>
         private bool CheckLatestFirmwareVersion()
@@ -293,9 +295,9 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 string defaultEncryptedFirmwarePathKey = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
                 string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePathKey);
 
-                // Stays 0 when no local file matches, so any parsable cloud version counts as
-                // newer.
-                long latestLocalFirmwareVersion = 0;
+                // Stays 0.0 when no local file matches, so any parsable cloud version above it
+                // counts as newer.
+                Version latestLocalFirmwareVersion = new Version();
 
                 if (!String.IsNullOrEmpty(defaultEncryptedFirmwarePath))
                 {
@@ -322,13 +324,18 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                             if (fileName.Split('_')[1].Equals(m_selectedInstrument.Instrument.Model) && fileExtension.Equals(".fwf"))
                             {
                                 string localFirmwareFile = Path.GetFileNameWithoutExtension(filePath);
+                                // A Name_Model file has no version part and is passed over.
+                                if (localFirmwareFile.Split('_').Length < 3)
+                                {
+                                    continue;
+                                }
                                 string localFirmwareVersion = localFirmwareFile.Split('_')[2];
 
-                                long version;
+                                Version version;
 
-                                // Dots are dropped before parsing, so "2.01.05" becomes 20105.
-                                // Versions that do not parse are ignored.
-                                if (long.TryParse(localFirmwareVersion.Replace(".", ""), out version))
+                                // Parsed part by part, so "2.01.05" is 2.1.5. Versions that do
+                                // not parse are ignored.
+                                if (Version.TryParse(localFirmwareVersion, out version))
                                 {
                                     if (latestLocalFirmwareVersion < version)
                                     {
@@ -344,10 +351,10 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                     if (cloudFirmwareInfo != null)
                     {
-                        long latestCloudFirmwareVersion;
+                        Version latestCloudFirmwareVersion;
 
                         // An unparsable cloud version returns false and leaves State unchanged.
-                        if (long.TryParse(cloudFirmwareInfo.FirmwareVer.Replace(".", ""), out latestCloudFirmwareVersion))
+                        if (Version.TryParse(cloudFirmwareInfo.FirmwareVer, out latestCloudFirmwareVersion))
                         {
                             if (latestCloudFirmwareVersion > latestLocalFirmwareVersion)
                             {
@@ -405,9 +412,9 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                     // available. A deflate stream in Read mode does not support Length.
                     using (ZipArchive archive = ZipFile.Open(downloadFilePath, ZipArchiveMode.Update))
                     {
-                        // Old files are moved away only when the package has entries; an empty
-                        // package leaves them in place.
-                        if (archive.Entries.Count > 0)
+                        // Old files are moved away only when the package holds firmware; a package
+                        // without any leaves them in place and is reported as failed.
+                        if (archive.Entries.Any(entry => entry.FullName.EndsWith(".fwf", StringComparison.OrdinalIgnoreCase)))
                         {
                             // Backup errors are logged inside and not rethrown, so extraction
                             // still runs.
@@ -465,7 +472,6 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                                 }
                             }
 
-                            // Reported whether or not any .fwf entry was written.
                             State = "Successfully Download.";
                         }
                         else

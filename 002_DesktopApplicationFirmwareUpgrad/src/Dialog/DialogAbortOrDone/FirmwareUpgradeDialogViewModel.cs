@@ -328,19 +328,19 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                         }
 
                         string firmwareFileVersion = splitPhrases[2];
-                        long deviceFirmwareVersionLongNum, firmwareFileVersionLongNum;
+                        Version deviceFirmwareVersionNum, firmwareFileVersionNum;
 
-                        // Dots are removed and the digits read as one number: "4.4.1" becomes 441,
-                        // and "1.10.0" (1100) counts as higher than "1.9.9" (199).
-                        if ( long.TryParse(m_selectedFirmware.FirmwareInstrumentInfo.FirmwareVersion.Replace(".", ""), out deviceFirmwareVersionLongNum) && 
-                             long.TryParse(firmwareFileVersion.Replace(".", ""), out firmwareFileVersionLongNum) )
+                        // Versions are compared part by part, so "1.10.0" counts as higher than
+                        // "1.9.9" and "2.0" as higher than "1.12".
+                        if ( Version.TryParse(m_selectedFirmware.FirmwareInstrumentInfo.FirmwareVersion, out deviceFirmwareVersionNum) && 
+                             Version.TryParse(firmwareFileVersion, out firmwareFileVersionNum) )
                         {
-                            if ( deviceFirmwareVersionLongNum > firmwareFileVersionLongNum )
+                            if ( deviceFirmwareVersionNum > firmwareFileVersionNum )
                             {
                                 State = "The firmware selected is older than your device firmware.\nAre you sure you want to " +
                                         "perform firmware downgrade?";
                             }
-                            else if ( deviceFirmwareVersionLongNum == firmwareFileVersionLongNum )
+                            else if ( deviceFirmwareVersionNum == firmwareFileVersionNum )
                             {
                                 State = "The firmware selected is the same as your device firmware.\nAre you sure you want to" +
                                         " perform firmware upgrade?";
