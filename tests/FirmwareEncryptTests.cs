@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DesktopApplication.Common;
 using DesktopApplication.FirmwareEncrypt.Dialog.DialogAbortOrDone;
 using DesktopApplication.FirmwareEncrypt.Model;
@@ -37,6 +38,15 @@ namespace DesktopApplication.Tests
             };
         }
 
+        /// <summary>
+        /// Clicks Start and waits until the packing, which runs on a worker thread, offers Done.
+        /// </summary>
+        private static void Start(DialogAbortOrDoneViewModel viewModel)
+        {
+            viewModel.StartCommand.Execute(null);
+            Assert.True(SpinWait.SpinUntil(() => viewModel.IsShowDoneButton, 30000));
+        }
+
         [Fact]
         public void StartPacksTheBinaryAndItsInfoIntoASignedPackage()
         {
@@ -46,7 +56,7 @@ namespace DesktopApplication.Tests
             var selection = MakeSelection(sourcePath);
             var viewModel = new DialogAbortOrDoneViewModel(selection);
 
-            viewModel.StartCommand.Execute(null);
+            Start(viewModel);
 
             Assert.Equal("Firmware file encryption successful.", viewModel.State);
             Assert.True(viewModel.IsShowDoneButton);
@@ -77,7 +87,7 @@ namespace DesktopApplication.Tests
             var selection = MakeSelection(Path.Combine(r_root, "missing.bin"));
             var viewModel = new DialogAbortOrDoneViewModel(selection);
 
-            viewModel.StartCommand.Execute(null);
+            Start(viewModel);
 
             Assert.StartsWith("Firmware file encryption error.", viewModel.State);
             Assert.Null(selection.EncryptedFirmwareFilePath);

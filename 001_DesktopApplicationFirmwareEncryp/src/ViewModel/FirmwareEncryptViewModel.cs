@@ -286,8 +286,9 @@ namespace DesktopApplication.FirmwareEncrypt.ViewModel
                 hasNoData = true;
             }
 
-            // Digit groups of 1, 1, 4 and 4, for example 1.2.0003.0004.
-            var pattern = @"\d{1}.\d{1}.\d{4}.\d{4}";
+            // The whole version is digit groups of 1, 1, 4 and 4 between dots, for example
+            // 1.2.0003.0004.
+            var pattern = @"^\d{1}\.\d{1}\.\d{4}\.\d{4}$";
 
             if ( string.IsNullOrEmpty( FirmwareVersion ) || !Regex.Match( FirmwareVersion, pattern ).Success )
             {

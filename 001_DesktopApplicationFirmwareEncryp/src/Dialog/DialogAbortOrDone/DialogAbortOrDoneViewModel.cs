@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.Composition;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using DesktopApplication.Common;
@@ -59,7 +60,8 @@ namespace DesktopApplication.FirmwareEncrypt.Dialog.DialogAbortOrDone
             // Opening state: only the Start button is visible.
             ShowButton(DialogResult.Start);
             DoneCommand = new RelayCommand(OnDoneClicked);
-            StartCommand = new RelayCommand(OnStartClicked);
+            // The packing runs on a worker thread, so the window keeps drawing its progress.
+            StartCommand = new RelayCommand(parameter => Task.Run(() => OnStartClicked(parameter)));
             CancelCommand = new RelayCommand(OnCancelClicked);
             SelectedBinaryFile = obj as SelectedBinaryFile;
         }
@@ -137,8 +139,8 @@ namespace DesktopApplication.FirmwareEncrypt.Dialog.DialogAbortOrDone
         }
 
         /// <summary>
-        /// Runs every step on the caller's thread. On each failure it reports through State, clears
-        /// the output path and offers Done.
+        /// Runs every step on a worker thread. On each failure it reports through State, clears the
+        /// output path and offers Done.
         /// </summary>
         private void OnStartClicked( object parameter )
         {
@@ -172,12 +174,12 @@ namespace DesktopApplication.FirmwareEncrypt.Dialog.DialogAbortOrDone
 
                 if ( !isSuccessful )
                 {
-                    State = "Firmware information file construction has failed.";
                     if ( Directory.Exists( SelectedBinaryFile.NewDestination ) )
                     {
                         State = "Deleting the newly created directory.";
                         Directory.Delete( SelectedBinaryFile.NewDestination, true );
                     }
+                    State = "Firmware information file construction has failed.";
 
                     // An empty path tells the main view that no package was produced.
                     SelectedBinaryFile.EncryptedFirmwareFilePath = string.Empty;
@@ -192,12 +194,12 @@ namespace DesktopApplication.FirmwareEncrypt.Dialog.DialogAbortOrDone
 
                 if ( !isEncryptionSuccessful )
                 {
-                    State = "Firmware file encryption has failed.";
                     if ( Directory.Exists( SelectedBinaryFile.NewDestination ) )
                     {
                         State = "Deleting the newly created directory.";
                         Directory.Delete( SelectedBinaryFile.NewDestination, true );
                     }
+                    State = "Firmware file encryption has failed.";
 
                     SelectedBinaryFile.EncryptedFirmwareFilePath = string.Empty;
                     ShowButton( DialogResult.Done );
