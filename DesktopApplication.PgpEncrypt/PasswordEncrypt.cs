@@ -14,10 +14,9 @@ namespace DesktopApplication.PgpEncrypt
         {
             using (MD5CryptoServiceProvider md5Hasher = new MD5CryptoServiceProvider())
             {
-                var spe = new UTF8Encoding();
-                var data = md5Hasher.ComputeHash(spe.GetBytes(value));
-                var hashloco = Convert.ToBase64String(data);
-                return hashloco;
+                var encoding = new UTF8Encoding();
+                var data = md5Hasher.ComputeHash(encoding.GetBytes(value));
+                return Convert.ToBase64String(data);
             }
         }
     }

@@ -7,10 +7,10 @@ namespace DesktopApplication.PgpEncrypt
         public static string UnpackFirmware(string filePath)
         {
             var package = new PgpPackage();
-            var spe = new PasswordEncrypt();
+            var passwordEncrypt = new PasswordEncrypt();
             // Digest of the package name without extension is used as the temp folder name; the
             // same package always unpacks into the same folder.
-            var hash = spe.Encrypt(Path.GetFileNameWithoutExtension(filePath));
+            var hash = passwordEncrypt.Encrypt(Path.GetFileNameWithoutExtension(filePath));
             // Base64 may contain '/', which Path.Combine treats as a separator, so the folder can
             // end up nested.
             var tmpPath = Path.Combine(Path.GetTempPath(), hash);
@@ -40,7 +40,6 @@ namespace DesktopApplication.PgpEncrypt
         public static string UnpackFirmware(string filePath, string unpackDirectory)
         {
             var package = new PgpPackage();
-            var spe = new PasswordEncrypt();
             var directory = Path.GetFileNameWithoutExtension(filePath);
             var dir = Path.Combine(unpackDirectory, directory);
 
