@@ -10,10 +10,10 @@ using DesktopApplication.Common.Control;
 using DesktopApplication.Common.Models;
 using DesktopApplication.Common.ViewModels;
 using System;
- using DesktopApplication.FirmwareEncrypt.Dialog.DialogFacade;
- using DesktopApplication.FirmwareEncrypt.Dialog.DialogService;
- using DesktopApplication.FirmwareEncrypt.Model;
- using Prism.Commands;
+using DesktopApplication.FirmwareEncrypt.Dialog.DialogFacade;
+using DesktopApplication.FirmwareEncrypt.Dialog.DialogService;
+using DesktopApplication.FirmwareEncrypt.Model;
+using Prism.Commands;
 
 namespace DesktopApplication.FirmwareEncrypt.ViewModel
 {
@@ -248,8 +248,7 @@ namespace DesktopApplication.FirmwareEncrypt.ViewModel
 
             if ( openFileDialog.ShowDialog() == true )
             {
-                var filePath = openFileDialog.FileName;                
-                SelectedBinFilePath = filePath;
+                SelectedBinFilePath = openFileDialog.FileName;
                 BinaryFileName = Path.GetFileName( SelectedBinFilePath );
             }
             else
@@ -350,8 +349,7 @@ namespace DesktopApplication.FirmwareEncrypt.ViewModel
                 var reader = new XmlSerializer(typeof (InstrumentConfiguration));
                 using ( var textReader = new StreamReader( stream ) )
                 {
-                    var deserializeObject = reader.Deserialize( textReader );
-                    m_instrumentConfiguration = (InstrumentConfiguration)deserializeObject;
+                    m_instrumentConfiguration = (InstrumentConfiguration)reader.Deserialize( textReader );
                     textReader.Close();
                 }
             }

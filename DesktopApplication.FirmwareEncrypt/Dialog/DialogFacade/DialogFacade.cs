@@ -36,8 +36,7 @@ namespace DesktopApplication.FirmwareEncrypt.Dialog.DialogFacade
 
             // If the window is closed any other way, such as the title bar, the value stays at its
             // default, Start.
-            var result = ( ( DialogViewModelBase ) window.DataContext ).UserDialogResult;
-            return result;
+            return ( ( DialogViewModelBase ) window.DataContext ).UserDialogResult;
         }
     }
 }
