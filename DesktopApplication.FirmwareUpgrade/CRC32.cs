@@ -11,7 +11,7 @@ namespace DesktopApplication.FirmwareUpgrade
         #region Attributes
         private const uint POLYNOMIAL = 0x04c11db7;
 
-        private readonly uint[] r_mycrc32Table;
+        private readonly uint[] r_crc32Table;
         #endregion
 
         #region Methods
@@ -19,9 +19,9 @@ namespace DesktopApplication.FirmwareUpgrade
         /// Entry 1 equals POLYNOMIAL: 0x01000000 reaches bit 31 after seven shifts, and the eighth
         /// shift folds in the polynomial.
         /// </summary>
-        private uint[] mycrc32_generate()
+        private uint[] GenerateTable()
         {
-            uint[] mycrc32Table = new uint[256];
+            uint[] crc32Table = new uint[256];
 
             for (uint index = 0; index <= 255; index += 1)
             {
@@ -32,25 +32,24 @@ namespace DesktopApplication.FirmwareUpgrade
                     tmp = (tmp << 1) ^ ((tmp & 0x80000000) > 0 ? POLYNOMIAL : 0);
                 }
 
-                mycrc32Table[index] = tmp;
+                crc32Table[index] = tmp;
             }
 
-            return mycrc32Table;
+            return crc32Table;
         }
 
-        public byte[] mycrc32_compute(byte[] buffer)
+        public byte[] Compute(byte[] buffer)
         {
             uint crc32 = 0;
-            byte[] baCRC32 = null;
-            uint[] mycrc32Table = null;
+            uint[] crc32Table = null;
 
-            if ((r_mycrc32Table == null) || (r_mycrc32Table[128] != POLYNOMIAL))
+            if ((r_crc32Table == null) || (r_crc32Table[128] != POLYNOMIAL))
             {
-                mycrc32Table = mycrc32_generate();
+                crc32Table = GenerateTable();
             }
             else
             {
-                mycrc32Table = r_mycrc32Table;
+                crc32Table = r_crc32Table;
             }
 
             crc32 = 0xFFFFFFFF;
@@ -59,14 +58,12 @@ namespace DesktopApplication.FirmwareUpgrade
             // 0xFFFFFFFF.
             for (int index = 0; index < (buffer.Length - 4); index += 1)
             {
-                crc32 = (crc32 << 8) ^ mycrc32Table[((crc32 >> 24) ^ buffer[index]) & 0xFF];
+                crc32 = (crc32 << 8) ^ crc32Table[((crc32 >> 24) ^ buffer[index]) & 0xFF];
             }
 
             // Byte order follows the host, so little-endian machines put the least significant
             // byte first.
-            baCRC32 = BitConverter.GetBytes(crc32);
-
-            return baCRC32;
+            return BitConverter.GetBytes(crc32);
         }
         #endregion
     }

@@ -58,7 +58,7 @@ namespace DesktopApplication.FirmwareUpgrade
 
                     // The short layout carries no cartridge byte, so it is always reported as the
                     // flow cartridge (0xAA).
-                    cartridge_type = Convert.ToByte(0xAA);
+                    cartridge_type = 0xAA;
 
                     // An all-NUL model field means the instrument left it blank; only then is the
                     // default model substituted.

@@ -36,7 +36,7 @@ namespace DesktopApplication.FirmwareUpgrade
         }
 
         const uint BLOCKSIZE = 256;       // number of bytes for one data block
-        const uint USBLENGHTSIZE = 2;     // number of bytes for usb packet lenght
+        const uint USBLENGTHSIZE = 2;     // number of bytes for usb packet length
         const uint CRCLENGTH = 4;         // number of bytes for the crc
         const uint MAXRETRY = 4;          // maximum number of retries for one block
 
@@ -135,41 +135,41 @@ namespace DesktopApplication.FirmwareUpgrade
         /// false : curVer is the latest version</returns>
         public bool CompareFwVersion(string curVer, string tarVer)
         {
-            string[] curentVer = curVer.Split('.');
+            string[] currentVer = curVer.Split('.');
             string[] targetVer = tarVer.Split('.');
 
             //Major Version
-            if (Convert.ToUInt32(targetVer[0]) > Convert.ToUInt32(curentVer[0]))
+            if (Convert.ToUInt32(targetVer[0]) > Convert.ToUInt32(currentVer[0]))
             {
                 return true;
             }
-            if (Convert.ToUInt32(targetVer[0]) < Convert.ToUInt32(curentVer[0]))
+            if (Convert.ToUInt32(targetVer[0]) < Convert.ToUInt32(currentVer[0]))
             {
                 return false;
             }
 
             //Minor Version
-            if (Convert.ToUInt32(targetVer[1]) > Convert.ToUInt32(curentVer[1]))
+            if (Convert.ToUInt32(targetVer[1]) > Convert.ToUInt32(currentVer[1]))
             {
                 return true;
             }
-            if (Convert.ToUInt32(targetVer[1]) < Convert.ToUInt32(curentVer[1]))
+            if (Convert.ToUInt32(targetVer[1]) < Convert.ToUInt32(currentVer[1]))
             {
                 return false;
             }
 
             //Revision
-            if (Convert.ToUInt32(targetVer[2]) > Convert.ToUInt32(curentVer[2]))
+            if (Convert.ToUInt32(targetVer[2]) > Convert.ToUInt32(currentVer[2]))
             {
                 return true;
             }
-            if (Convert.ToUInt32(targetVer[2]) < Convert.ToUInt32(curentVer[2]))
+            if (Convert.ToUInt32(targetVer[2]) < Convert.ToUInt32(currentVer[2]))
             {
                 return false;
             }
 
             //Build
-            if (Convert.ToUInt32(targetVer[3]) > Convert.ToUInt32(curentVer[3]))
+            if (Convert.ToUInt32(targetVer[3]) > Convert.ToUInt32(currentVer[3]))
             {
                 return true;
             }     
@@ -308,7 +308,7 @@ namespace DesktopApplication.FirmwareUpgrade
         }
 
         /// <summary>
-        /// To set the globle variables and start the thread
+        /// To set the global variables and start the thread
         /// </summary>
         /// <param name="filePath"></param>
         /// <returns></returns>
@@ -318,7 +318,7 @@ namespace DesktopApplication.FirmwareUpgrade
 
             if (ReadBinFile(filePath))
             {
-                // Subscribe to USB DataRecived event
+                // Subscribe to USB DataReceived event
                 r_communication.DataReceivedEvent += DataReceivedEvent;                                               
 
                 // Subscribe to USB Removed event
@@ -341,7 +341,7 @@ namespace DesktopApplication.FirmwareUpgrade
         /// </summary>
         private void EndFirmwareUpgrade()
         {
-            // Unsubscribe from OnUsbDataRecived event;
+            // Unsubscribe from USB DataReceived event
             r_communication.DataReceivedEvent -= DataReceivedEvent;
 
             // Unsubscribe from USB Removed event
@@ -358,48 +358,48 @@ namespace DesktopApplication.FirmwareUpgrade
 
         private void GetNextChunkAndTransmit()
         {
-            byte[] firmwareDataTmp = null;
+            byte[] firmwareBlock = null;
             byte[] dataToSend = null;
-            ushort lenTemp = 0;
-            byte[] tempByte = null;
+            ushort packetLength = 0;
+            byte[] packetLengthBytes = null;
 
             var crc = new CRC32();
 
             // less than one block
             if ((m_addressOffset + BLOCKSIZE) >= m_firmwareDataSize)
             {
-                firmwareDataTmp = new byte[m_firmwareDataSize - m_addressOffset];
-                Array.Copy(m_firmwareData, m_addressOffset, firmwareDataTmp, 0, m_firmwareDataSize - m_addressOffset);
-                lenTemp = (ushort) (FirmwareUpgradeCommands.LastDataDownloadPrefix.Length + firmwareDataTmp.Length + 4);
+                firmwareBlock = new byte[m_firmwareDataSize - m_addressOffset];
+                Array.Copy(m_firmwareData, m_addressOffset, firmwareBlock, 0, m_firmwareDataSize - m_addressOffset);
+                packetLength = (ushort) (FirmwareUpgradeCommands.LastDataDownloadPrefix.Length + firmwareBlock.Length + CRCLENGTH);
                 // The length field counts prefix, data and CRC, but not its own two bytes. It is
                 // written in the machine's byte order, which is little-endian on x86.
-                tempByte = BitConverter.GetBytes(lenTemp);
-                dataToSend = new byte[lenTemp + 2];
+                packetLengthBytes = BitConverter.GetBytes(packetLength);
+                dataToSend = new byte[packetLength + USBLENGTHSIZE];
                 m_state = FirmwareUpgradeStates.MlFwStateLastData;
 
-                Array.Copy(tempByte, dataToSend, tempByte.Length);
-                Array.Copy(FirmwareUpgradeCommands.LastDataDownloadPrefix, 0, dataToSend, tempByte.Length, FirmwareUpgradeCommands.LastDataDownloadPrefix.Length);
-                Array.Copy(firmwareDataTmp, 0, dataToSend, FirmwareUpgradeCommands.LastDataDownloadPrefix.Length + tempByte.Length, firmwareDataTmp.Length);
+                Array.Copy(packetLengthBytes, dataToSend, packetLengthBytes.Length);
+                Array.Copy(FirmwareUpgradeCommands.LastDataDownloadPrefix, 0, dataToSend, packetLengthBytes.Length, FirmwareUpgradeCommands.LastDataDownloadPrefix.Length);
+                Array.Copy(firmwareBlock, 0, dataToSend, FirmwareUpgradeCommands.LastDataDownloadPrefix.Length + packetLengthBytes.Length, firmwareBlock.Length);
             }
             else
             {
-                firmwareDataTmp = new byte[BLOCKSIZE];
-                Array.Copy(m_firmwareData, m_addressOffset, firmwareDataTmp, 0, 256);
+                firmwareBlock = new byte[BLOCKSIZE];
+                Array.Copy(m_firmwareData, m_addressOffset, firmwareBlock, 0, BLOCKSIZE);
                 // The cast to ushort fits, since a block is 256 bytes plus the prefix and CRC.
-                lenTemp = (ushort)(FirmwareUpgradeCommands.DataDownloadPrefix.Length + firmwareDataTmp.Length + 4);
-                tempByte = BitConverter.GetBytes(lenTemp);
-                dataToSend = new byte[lenTemp + 2];
-                Array.Copy(tempByte, dataToSend, tempByte.Length);
-                Array.Copy(FirmwareUpgradeCommands.DataDownloadPrefix, 0, dataToSend, tempByte.Length, FirmwareUpgradeCommands.DataDownloadPrefix.Length);
-                Array.Copy(firmwareDataTmp, 0, dataToSend, FirmwareUpgradeCommands.DataDownloadPrefix.Length + tempByte.Length, firmwareDataTmp.Length);
+                packetLength = (ushort)(FirmwareUpgradeCommands.DataDownloadPrefix.Length + firmwareBlock.Length + CRCLENGTH);
+                packetLengthBytes = BitConverter.GetBytes(packetLength);
+                dataToSend = new byte[packetLength + USBLENGTHSIZE];
+                Array.Copy(packetLengthBytes, dataToSend, packetLengthBytes.Length);
+                Array.Copy(FirmwareUpgradeCommands.DataDownloadPrefix, 0, dataToSend, packetLengthBytes.Length, FirmwareUpgradeCommands.DataDownloadPrefix.Length);
+                Array.Copy(firmwareBlock, 0, dataToSend, FirmwareUpgradeCommands.DataDownloadPrefix.Length + packetLengthBytes.Length, firmwareBlock.Length);
             }
 
-            byte[] crcSent = crc.mycrc32_compute(dataToSend);
+            byte[] crcSent = crc.Compute(dataToSend);
             // The CRC is computed over the whole buffer while its last four bytes are still zero,
             // then written into those four bytes. The packet is [2-byte
-            // length][prefix][data][CRC]. With a 4-byte prefix, lenTemp = 4 + 256 + 4 = 264, the
+            // length][prefix][data][CRC]. With a 4-byte prefix, packetLength = 4 + 256 + 4 = 264, the
             // buffer is 266 bytes and the CRC lands at bytes 262 to 265.
-            Array.Copy(crcSent, 0, dataToSend, lenTemp - 4 + USBLENGHTSIZE, CRCLENGTH);
+            Array.Copy(crcSent, 0, dataToSend, packetLength - CRCLENGTH + USBLENGTHSIZE, CRCLENGTH);
             r_communication.Write(dataToSend, 0, dataToSend.Length);
         }
 
@@ -530,8 +530,8 @@ namespace DesktopApplication.FirmwareUpgrade
                     {
                         // The reply must hold at least eight bytes. Bytes 4 to 7 are read as the
                         // address the device reached, and it must equal the image size.
-                        var reAddress = BitConverter.ToUInt32(data, 4);
-                        if (reAddress == m_firmwareDataSize)
+                        var reachedAddress = BitConverter.ToUInt32(data, 4);
+                        if (reachedAddress == m_firmwareDataSize)
                         {
                             // On success EndDownload is written here directly. StateMachine is not
                             // called, because its EndDownload case only traces.
@@ -567,8 +567,6 @@ namespace DesktopApplication.FirmwareUpgrade
                     StateMachine();
                     break;
                 case FirmwareUpgradeStates.MlFwStateQuitUpgradeMode:
-                    Array.Resize(ref data, FirmwareUpgradeCommands.QuitUpgradeModeAck.Length);
-                    var result = data.SequenceEqual(FirmwareUpgradeCommands.QuitUpgradeModeAck);
                     // Any reply in this state ends the upgrade.
                     EndFirmwareUpgrade();
                     break;

@@ -19,8 +19,6 @@ namespace DesktopApplication.FirmwareUpgrade
         {
             FirmwareInstrumentInfo instrument = new FirmwareInstrumentInfo();
 
-            int serialStringIndex = 0;
-            int serialStringlength = 0;
             string serialLocal = string.Empty;
             string modelNumberLocal = string.Empty;
             string firmwareVersionLocal = string.Empty;
@@ -34,25 +32,17 @@ namespace DesktopApplication.FirmwareUpgrade
                 // are the firmware version, and serial and model stay "N/A".
                 if (dataByte[0] == 0x10)
                 {
-                    serialStringIndex = 4;
-                    serialStringlength = 13;
                     // Substring throws if dataString is shorter than 17 characters; the length is
                     // not checked beyond being non-zero.
-                    firmwareVersionLocal = dataString.Substring(serialStringIndex, serialStringlength);
+                    firmwareVersionLocal = dataString.Substring(4, 13);
                 }
                 else
                 {
                     // Full reply: serial at 4 (12 characters), model at 16 (10), version at 26
                     // (13). dataString must hold at least 39 characters.
-                    serialStringIndex = 4;
-                    serialStringlength = 12;
-                    serialLocal = dataString.Substring(serialStringIndex, serialStringlength);
-                    serialStringIndex = 16;
-                    serialStringlength = 10;
-                    modelNumberLocal = dataString.Substring(serialStringIndex, serialStringlength);
-                    serialStringIndex = 26;
-                    serialStringlength = 13;
-                    firmwareVersionLocal = dataString.Substring(serialStringIndex, serialStringlength);
+                    serialLocal = dataString.Substring(4, 12);
+                    modelNumberLocal = dataString.Substring(16, 10);
+                    firmwareVersionLocal = dataString.Substring(26, 13);
                 }
             }
 

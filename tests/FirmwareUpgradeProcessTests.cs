@@ -87,7 +87,7 @@ namespace DesktopApplication.Tests
             foreach (var frame in frames)
             {
                 Assert.Equal(frame.Length - 2, BitConverter.ToUInt16(frame, 0));
-                Assert.Equal(new CRC32().mycrc32_compute(frame), frame.Skip(frame.Length - 4));
+                Assert.Equal(new CRC32().Compute(frame), frame.Skip(frame.Length - 4));
             }
         }
 
@@ -176,7 +176,7 @@ namespace DesktopApplication.Tests
         {
             var buffer = "123456789".Select(c => (byte)c).Concat(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF }).ToArray();
 
-            Assert.Equal(BitConverter.GetBytes(0x0376E6E7u), new CRC32().mycrc32_compute(buffer));
+            Assert.Equal(BitConverter.GetBytes(0x0376E6E7u), new CRC32().Compute(buffer));
         }
     }
 }

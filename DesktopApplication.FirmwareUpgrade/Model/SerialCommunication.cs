@@ -39,10 +39,9 @@ namespace DesktopApplication.FirmwareUpgrade.Model
 
         public string Connect(string pid)
         {
-            PortProperty connectedPort = new PortProperty();
             m_pidUsed = pid;
             // Returns the port name such as "COM3", or null when no port matches or Open fails.
-            connectedPort = autoDetectPortPID(m_pidUsed);
+            PortProperty connectedPort = AutoDetectPortPid(m_pidUsed);
             // Set to null when no port matches, and Write reconnects with this value.
             m_portUsed = connectedPort;
             if (connectedPort != null)
@@ -198,8 +197,7 @@ namespace DesktopApplication.FirmwareUpgrade.Model
 
         public bool CheckPidAvailability(string pid)
         {
-            PortProperty connectedPort = new PortProperty();
-            connectedPort = autoDetectPortPID(pid);
+            PortProperty connectedPort = AutoDetectPortPid(pid);
 
             if (connectedPort == null)
             {
@@ -213,11 +211,7 @@ namespace DesktopApplication.FirmwareUpgrade.Model
 
         public bool CheckPortAvailability(string pid, PortProperty targetPort)
         {
-            PortProperty connectedPort = new PortProperty();
-            connectedPort = targetPort;
-
-            List<PortProperty> listPort = new List<PortProperty>();
-            listPort = ListPortPid(pid);
+            List<PortProperty> listPort = ListPortPid(pid);
             // A scan that failed tells nothing, so the port is not taken as removed.
             if (listPort == null)
             {
@@ -227,7 +221,7 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             {
                 // A port counts as present when its DeviceId is the target's DeviceId among ports
                 // that carry this PID.
-                if (port.DeviceId == connectedPort.DeviceId)
+                if (port.DeviceId == targetPort.DeviceId)
                 {
                     return true;
                 }
@@ -263,7 +257,7 @@ namespace DesktopApplication.FirmwareUpgrade.Model
             return null;
         }
 
-        private PortProperty autoDetectPortPID(string pid)
+        private PortProperty AutoDetectPortPid(string pid)
         {
             ManagementScope connectionScope = new ManagementScope();
             SelectQuery serialQuery = new SelectQuery("SELECT * FROM Win32_SerialPort");
