@@ -328,7 +328,7 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                 if (m_showConnectButton != value)
                 {
                     m_showConnectButton = value;
-                    if(m_showConnectButton == true)
+                    if(m_showConnectButton)
                     {
                         IsEnabledPortListSelection = true;
                     }
@@ -582,10 +582,10 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                     m_instrumentCommunication.DeviceRemovedEvent += InstrumentDisconnectedEvent;
                     // The connect-mode command is sent only after the handlers are attached, so a
                     // reply that comes back at once is not missed.
-                    bool convertToBool = m_instrumentCommunication.Write(
+                    bool isWritten = m_instrumentCommunication.Write(
                         GetSelectedInstrument().GetConnectModeInByteArray, 0,
                         GetSelectedInstrument().GetConnectModeInByteArray.Length);
-                    if (!convertToBool)
+                    if (!isWritten)
                     {
                         MessageBarMessage = "Serial write failed";
                         ShowMessageBar = true;
@@ -616,9 +616,9 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
         /// </summary>
         protected void CommunicationDataReceivedEvent(object sender, EventArgs e)
         {
-            var argv = (Events.CommunicationInfoEventArgs)e;
-            var serialData = argv.ConvertByte;
-            var serialText = argv.SerialText[argv.Lines];
+            var communicationInfo = (Events.CommunicationInfoEventArgs)e;
+            var serialData = communicationInfo.ConvertByte;
+            var serialText = communicationInfo.SerialText[communicationInfo.Lines];
             var instrumentInfoInterpretation = GetInstrumentInfoInterpretation();
             if (instrumentInfoInterpretation.ValidConnectModeInfo(serialText, serialData))
             {
@@ -678,8 +678,7 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                 var serializer = new XmlSerializer(typeof(InstrumentConfiguration));
                 using (TextReader reader = new StreamReader(stream))
                 {
-                    var result = serializer.Deserialize(reader);
-                    m_instrumentConfiguration = (InstrumentConfiguration)result;
+                    m_instrumentConfiguration = (InstrumentConfiguration)serializer.Deserialize(reader);
                     reader.Close();
                 }
             }
@@ -761,12 +760,12 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
            
             try
             {
-                string userPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string appDataPath = Utility.GetAppSettingSection("AppDataPath");
 
                 string defaultEncryptedFirmwarePath = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
 
-                string defaultEncryptedFirmwareFullPath = Path.Combine(userPath, appDataPath, defaultEncryptedFirmwarePath);
+                string defaultEncryptedFirmwareFullPath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePath);
 
                 Version maxVersionNum = new Version();
 
@@ -797,22 +796,22 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
 
                             // Extract the firmware version from the file name and compare it with the
                             // highest version 
-                            string[] firmwareFileNameSplited = Path.GetFileNameWithoutExtension(file).Split('_');
+                            string[] firmwareFileNameParts = Path.GetFileNameWithoutExtension(file).Split('_');
                             // A Name_Model file has no version part and is listed but not selected.
-                            if (firmwareFileNameSplited.Length > 2)
+                            if (firmwareFileNameParts.Length > 2)
                             {
-                                string firmwareVersion = firmwareFileNameSplited[2];
-                                Version convertToNum;
+                                string firmwareVersion = firmwareFileNameParts[2];
+                                Version fileVersionNum;
                                 // Versions are compared part by part, so "1.3.1" ranks higher than
                                 // "1.2.10". A part that is not numeric makes the file be skipped.
-                                if (Version.TryParse(firmwareVersion, out convertToNum))
+                                if (Version.TryParse(firmwareVersion, out fileVersionNum))
                                 {
                                     // When two versions are equal, the one listed first stays
                                     // selected. maxVersionNum starts at 0.0, so a version of 0.0 is
                                     // never selected.
-                                    if (convertToNum > maxVersionNum)
+                                    if (fileVersionNum > maxVersionNum)
                                     {
-                                        maxVersionNum = convertToNum;
+                                        maxVersionNum = fileVersionNum;
                                         // Selected the latest firmware
                                         SelectedFirmwareFile = firmwareFileName;
                                     }
@@ -842,7 +841,7 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                                     ShowFirmwareVersionMatchedMessage = true;
                                     ShowFirmwareVersionMatched = true;
                                     ShowFirmwareVersionNotMatched = false;
-                                    FirmwareVersionMessage = String.Format("Your device firmware is up to date.");
+                                    FirmwareVersionMessage = "Your device firmware is up to date.";
                                 }
                                 else
                                 {
@@ -876,7 +875,7 @@ namespace DesktopApplication.FirmwareUpgrade.ViewModel
                     Utility.LogError(String.Format("{0} not exists.", defaultEncryptedFirmwareFullPath), GetSelectedInstrument().Name);
                     // A missing firmware folder is reported through the message bar by the catch
                     // below, not passed up to the caller.
-                    throw new Exception(String.Format("Firmware directory not exists. Please click \"Get Latest Firmware\" to get the latest firmware."));
+                    throw new Exception("Firmware directory not exists. Please click \"Get Latest Firmware\" to get the latest firmware.");
                 }
             }
             catch (Exception ex)

@@ -32,7 +32,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
         private string m_state;
 
-        private SelectedFirmware m_selectedInstrument;
+        private SelectedFirmware m_selectedFirmware;
 
         private string m_reminderMessage;
         private bool m_hasReminderMessage;
@@ -152,7 +152,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
         public System.Windows.Input.ICommand CancelCommand { get; set; }
         #endregion
 
-        #region --Constructor--
+        #region Constructors
         public FirmwareDownloadDialogViewModel(string message)
             : base(message)
         {
@@ -176,7 +176,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
             StartCommand = new DelegateCommand(OnStartClicked);
             CancelCommand = new RelayCommand(OnCancelClicked);
 
-            m_selectedInstrument = obj as SelectedFirmware;
+            m_selectedFirmware = obj as SelectedFirmware;
 
             FirmwareDownloadDialogVisibility = Visibility.Visible;
 
@@ -188,7 +188,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
         }
         #endregion
 
-        #region --Command event--
+        #region Command events
         /// <summary>
         /// Cancelling an active download raises DownloadFileCompleted with Cancelled set, and that
         /// handler deletes the partial file. The parameter is the owning Window; anything else only
@@ -238,10 +238,10 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 {
                     // Example: Name "AB" and Model "X1" give "AB_X1.zip". It is fetched from the
                     // AB/X1/ folder of the store and saved in the temp folder.
-                    string fileName = string.Format("{0}_{1}.zip", m_selectedInstrument.Instrument.Name, m_selectedInstrument.Instrument.Model);
+                    string fileName = string.Format("{0}_{1}.zip", m_selectedFirmware.Instrument.Name, m_selectedFirmware.Instrument.Model);
 
                     string uri = FirmwareVersionCloudCheck.CloudPublicStoragePath +
-                        string.Format("{0}/{1}/{2}", m_selectedInstrument.Instrument.Name, m_selectedInstrument.Instrument.Model, fileName);
+                        string.Format("{0}/{1}/{2}", m_selectedFirmware.Instrument.Name, m_selectedFirmware.Instrument.Model, fileName);
 
                     string downloadFilePath = Path.Combine(Path.GetTempPath(), fileName);
 
@@ -255,12 +255,12 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                     m_client = new WebClient();
                     // The lambda captures the target path. WebClient raises this event through the
                     // SynchronizationContext captured when the download starts.
-                    m_client.DownloadFileCompleted += new AsyncCompletedEventHandler((sender, e) => DownloadCompleted(downloadFilePath, sender, e));
+                    m_client.DownloadFileCompleted += (sender, e) => DownloadCompleted(downloadFilePath, sender, e);
                     m_client.DownloadFileAsync(new Uri(uri), downloadFilePath);
 
                     State = "Downloading...";
 
-                    Utility.LogInfo(string.Format("Start to download from {0}", uri), m_selectedInstrument.Instrument.Name);
+                    Utility.LogInfo(string.Format("Start to download from {0}", uri), m_selectedFirmware.Instrument.Name);
 
                     ShowButton(DialogResult.Cancel);
 
@@ -274,14 +274,14 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 // end here, with only Done offered.
                 State = ex.Message;
 
-                Utility.LogError(ex.Message, m_selectedInstrument.Instrument.Name);
+                Utility.LogError(ex.Message, m_selectedFirmware.Instrument.Name);
 
                 ShowButton(DialogResult.Done);
             }
         }
         #endregion
 
-        #region --Methods--
+        #region Methods
         /// <summary>
         /// Returns true only when the cloud version, compared part by part, is greater than the
         /// highest local one. m_cloudFirmwareVersion is set only in that case.
@@ -292,8 +292,8 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
             {
                 string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string appDataPath = Utility.GetAppSettingSection("AppDataPath");
-                string defaultEncryptedFirmwarePathKey = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
-                string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePathKey);
+                string defaultEncryptedFirmwareFolder = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
+                string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwareFolder);
 
                 // Stays 0.0 when no local file matches, so any parsable cloud version above it
                 // counts as newer.
@@ -313,15 +313,15 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                             // Local files are named Name_Model_Version.fwf, and Name may also be
                             // the AlternateName. A matching name without the further underscore
                             // parts throws, and the check then returns false through the catch.
-                            if (!(fileName.Split('_')[0].Equals(m_selectedInstrument.Instrument.Name) || 
-                                fileName.Split('_')[0].Equals(m_selectedInstrument.Instrument.AlternateName)))
+                            if (!(fileName.Split('_')[0].Equals(m_selectedFirmware.Instrument.Name) || 
+                                fileName.Split('_')[0].Equals(m_selectedFirmware.Instrument.AlternateName)))
                             {
                                 continue;
                             }
 
                             // Name, model and extension are compared ordinally and
                             // case-sensitively.
-                            if (fileName.Split('_')[1].Equals(m_selectedInstrument.Instrument.Model) && fileExtension.Equals(".fwf"))
+                            if (fileName.Split('_')[1].Equals(m_selectedFirmware.Instrument.Model) && fileExtension.Equals(".fwf"))
                             {
                                 string localFirmwareFile = Path.GetFileNameWithoutExtension(filePath);
                                 // A Name_Model file has no version part and is passed over.
@@ -347,7 +347,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                     }
 
                     // A null result is reported as a missing internet connection.
-                    var cloudFirmwareInfo = FirmwareVersionCloudCheck.GetLatestCloudFirmwareInfo(m_selectedInstrument.Instrument);
+                    var cloudFirmwareInfo = FirmwareVersionCloudCheck.GetLatestCloudFirmwareInfo(m_selectedFirmware.Instrument);
 
                     if (cloudFirmwareInfo != null)
                     {
@@ -367,13 +367,13 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                     }
                     else
                     {
-                        Utility.LogError("No internet connection.", m_selectedInstrument.Instrument.Name);
+                        Utility.LogError("No internet connection.", m_selectedFirmware.Instrument.Name);
                         State = "No internet connection.";
                     }
                 }
                 else
                 {
-                    Utility.LogError(string.Format("{0} not exists.", defaultEncryptedFirmwarePath), m_selectedInstrument.Instrument.Name);
+                    Utility.LogError(string.Format("{0} not exists.", defaultEncryptedFirmwarePath), m_selectedFirmware.Instrument.Name);
                     State = string.Format("{0} not exists.", defaultEncryptedFirmwarePath);
                 }
 
@@ -381,7 +381,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
             }
             catch (Exception ex)
             {
-                Utility.LogError(ex.Message, m_selectedInstrument.Instrument.Name);
+                Utility.LogError(ex.Message, m_selectedFirmware.Instrument.Name);
 
                 State = ex.Message;
 
@@ -428,8 +428,8 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                                     string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                                     string appDataPath = Utility.GetAppSettingSection("AppDataPath");
-                                    string defaultEncryptedFirmwarePathKey = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
-                                    string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePathKey);
+                                    string defaultEncryptedFirmwareFolder = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
+                                    string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwareFolder);
 
 
                                     // The trailing separator makes the prefix test exact. With
@@ -442,7 +442,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                                     if (!targetPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
                                     {
-                                        Utility.LogError(string.Format("Skipped {0}: outside of firmware folder.", entry.FullName), m_selectedInstrument.Instrument.Name);
+                                        Utility.LogError(string.Format("Skipped {0}: outside of firmware folder.", entry.FullName), m_selectedFirmware.Instrument.Name);
                                         continue;
                                     }
 
@@ -461,14 +461,14 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                                         // existing file of the same name.
                                         using (var writer = File.Create(targetPath, (int)stream.Length))
                                         {
-                                            byte[] byteArrary = new byte[stream.Length];
+                                            byte[] byteArray = new byte[stream.Length];
 
-                                            stream.Read(byteArrary, 0, byteArrary.Length);
-                                            writer.Write(byteArrary, 0, byteArrary.Length);
+                                            stream.Read(byteArray, 0, byteArray.Length);
+                                            writer.Write(byteArray, 0, byteArray.Length);
                                         }
                                     }
 
-                                    Utility.LogInfo(string.Format("Successfully download {0}", entry.FullName), m_selectedInstrument.Instrument.Name);
+                                    Utility.LogInfo(string.Format("Successfully download {0}", entry.FullName), m_selectedFirmware.Instrument.Name);
                                 }
                             }
 
@@ -494,7 +494,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
             {
                 State = "Failed to Download.";
 
-                Utility.LogError(ex.Message, m_selectedInstrument.Instrument.Name);
+                Utility.LogError(ex.Message, m_selectedFirmware.Instrument.Name);
 
                 ShowButton(DialogResult.Done);
             }
@@ -511,10 +511,10 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 string commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
                 string appDataPath = Utility.GetAppSettingSection("AppDataPath");
-                string defaultEncryptedFirmwarePathKey = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
-                string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePathKey);
+                string defaultEncryptedFirmwareFolder = Utility.GetAppSettingSection("DefaultEncryptedFirmwarePath");
+                string defaultEncryptedFirmwarePath = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwareFolder);
 
-                string backupDirectory = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwarePathKey, "Backup");
+                string backupDirectory = Path.Combine(commonAppDataPath, appDataPath, defaultEncryptedFirmwareFolder, "Backup");
                 if (!string.IsNullOrEmpty(defaultEncryptedFirmwarePath) && Directory.Exists(defaultEncryptedFirmwarePath))
                 {
                     string[] fileList = Directory.GetFiles(defaultEncryptedFirmwarePath);
@@ -524,13 +524,13 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                         string fileName = Path.GetFileName(filePath);
                         string fileExtension = Path.GetExtension(filePath);
 
-                        if (!(fileName.Split('_')[0].Equals(m_selectedInstrument.Instrument.Name) ||
-                                    fileName.Split('_')[0].Equals(m_selectedInstrument.Instrument.AlternateName)))
+                        if (!(fileName.Split('_')[0].Equals(m_selectedFirmware.Instrument.Name) ||
+                                    fileName.Split('_')[0].Equals(m_selectedFirmware.Instrument.AlternateName)))
                         {
                             continue;
                         }
 
-                        if (fileName.Split('_')[1].Equals(m_selectedInstrument.Instrument.Model) && fileExtension.Equals(".fwf"))
+                        if (fileName.Split('_')[1].Equals(m_selectedFirmware.Instrument.Model) && fileExtension.Equals(".fwf"))
                         {
                             if (!Directory.Exists(backupDirectory))
                             {
@@ -550,13 +550,13 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                             fileToMove.MoveTo(destFile);
 
-                            Utility.LogInfo(string.Format("Backup previous firmware to {0}.", destFile), m_selectedInstrument.Instrument.Name);
+                            Utility.LogInfo(string.Format("Backup previous firmware to {0}.", destFile), m_selectedFirmware.Instrument.Name);
                         }
                     }
                 }
                 else
                 {
-                    Utility.LogError(string.Format("{0} not exists.", defaultEncryptedFirmwarePath), m_selectedInstrument.Instrument.Name);
+                    Utility.LogError(string.Format("{0} not exists.", defaultEncryptedFirmwarePath), m_selectedFirmware.Instrument.Name);
                     State = string.Format("{0} not exists.", defaultEncryptedFirmwarePath);
                 }
             }
@@ -564,7 +564,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
             {
                 // Failures are logged and shown but not rethrown, and DownloadCompleted later
                 // overwrites State.
-                Utility.LogError(ex.Message, m_selectedInstrument.Instrument.Name);
+                Utility.LogError(ex.Message, m_selectedFirmware.Instrument.Name);
                 State = ex.Message;
             }
         }

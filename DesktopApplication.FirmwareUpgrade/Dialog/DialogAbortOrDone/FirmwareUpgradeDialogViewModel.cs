@@ -249,11 +249,11 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 string selectedFirmwareTempPath = PgpEncryptor.UnpackFirmware(selectedFirmwarePath);
 
                 string firmwareInfoPath = Path.Combine(selectedFirmwareTempPath, "FirmwareInfo.xml");
-                MiniLobsterFirmwareInfo encodeFimwareInfo = Utility.XMLLoad<MiniLobsterFirmwareInfo>(firmwareInfoPath);
+                MiniLobsterFirmwareInfo encodedFirmwareInfo = Utility.XMLLoad<MiniLobsterFirmwareInfo>(firmwareInfoPath);
 
                 // Ordinal, case-sensitive compare against the instrument name reported for the
                 // selected port.
-                if ( encodeFimwareInfo.Instrument != m_selectedFirmware.SelectedPort.InstrumentName )
+                if ( encodedFirmwareInfo.Instrument != m_selectedFirmware.SelectedPort.InstrumentName )
                 {
                     State = "Invalid firmware file.";
                     ShowButton(DialogResult.Done);
@@ -262,14 +262,14 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
 
                 // The model must match too, so a package for the right instrument but another
                 // model is refused.
-                if ( encodeFimwareInfo.Model != m_selectedFirmware.Instrument.Model )
+                if ( encodedFirmwareInfo.Model != m_selectedFirmware.Instrument.Model )
                 {
                     State = "Invalid model.";
                     ShowButton(DialogResult.Done);
                     return;
                 }
 
-                string firmwareBinPath = Path.Combine(selectedFirmwareTempPath, encodeFimwareInfo.FirmwareFilename);
+                string firmwareBinPath = Path.Combine(selectedFirmwareTempPath, encodedFirmwareInfo.FirmwareFilename);
 
                 if ( !File.Exists(firmwareBinPath) )
                 {
@@ -285,12 +285,12 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogAbortOrDone
                 Utility.LogInfo(
                     string.Format("Start performing firmware upgrade from {0} to {1}.",
                     m_selectedFirmware.FirmwareInstrumentInfo.FirmwareVersion,
-                    encodeFimwareInfo.FirmwareVer), m_selectedFirmware.Instrument.Name);
+                    encodedFirmwareInfo.FirmwareVer), m_selectedFirmware.Instrument.Name);
                 m_firmwareUpgradeProcess = new FirmwareUpgradeProcess(m_selectedFirmware.InstrumentCommunication, m_selectedFirmware.InstrumentConfiguration, m_selectedFirmware.Instrument );
                 // Subscribed before StartFwUpgrade so states raised during the start call still
                 // reach the dialog.
                 m_firmwareUpgradeProcess.FwUpgradeStateEvent += Process_FWUpgradeStateEvent;
-                m_firmwareUpgradeProcess.StartFwUpgrade(Path.Combine(selectedFirmwareTempPath, encodeFimwareInfo.FirmwareFilename));
+                m_firmwareUpgradeProcess.StartFwUpgrade(firmwareBinPath);
 
             }
             catch ( Exception exception )

@@ -46,16 +46,14 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogFacade
         /// </summary>
         private DialogResult ShowDialog(DialogViewModelBase vm, Window owner)
         {
-            var uw = new DialogView();
+            var window = new DialogView();
             if ( owner != null )
             {
-                uw.Owner = owner;
+                window.Owner = owner;
             }
-            uw.DataContext = vm;
-            uw.ShowDialog();
-            DialogResult dialogResult = ((DialogViewModelBase)uw.DataContext).UserDialogResult;
-
-            return dialogResult;
+            window.DataContext = vm;
+            window.ShowDialog();
+            return ((DialogViewModelBase)window.DataContext).UserDialogResult;
         }
     }
 }

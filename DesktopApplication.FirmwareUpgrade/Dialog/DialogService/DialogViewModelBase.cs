@@ -45,7 +45,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogService
         private object Object { get; set; }
         #endregion
 
-        #region --Constructor--
+        #region Constructors
         /// <summary>
         /// Leaves both visibilities at default(Visibility), which is Visible.
         /// </summary>
@@ -69,7 +69,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.DialogService
         }
         #endregion
 
-        #region --Methods--
+        #region Methods
         /// <summary>
         /// The window's DialogResult is always true, which closes a window opened with ShowDialog.
         /// A null dialog only records the result.

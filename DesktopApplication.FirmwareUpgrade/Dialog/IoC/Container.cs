@@ -14,7 +14,7 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.IoC
         /// volatile plus the second null check under the lock keep two threads from each building a
         /// kernel.
         /// </summary>
-        private static volatile Container instance;
+        private static volatile Container s_instance;
 
         private Container()
         {
@@ -26,18 +26,18 @@ namespace DesktopApplication.FirmwareUpgrade.Dialog.IoC
         {
             get
             {
-                if ( instance == null )
+                if ( s_instance == null )
                 {
                     lock ( r_syncRoot )
                     {
-                        if ( instance == null )
+                        if ( s_instance == null )
                         {
-                            instance = new Container();
+                            s_instance = new Container();
                         }
                     }
                 }
 
-                return instance;
+                return s_instance;
             }
         }
     }
